@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GardaNo;
+
+public partial class App : Application
+{
+}

@@ -110,7 +110,6 @@ public static class GameLauncher
         if (!string.IsNullOrWhiteSpace(settings.CustomArguments)) parts.Add(settings.CustomArguments.Trim());
         if (settings.DirectConnect) parts.AddRange(["+connect", ServerAddress]);
 
-        var arguments = string.Join(' ', parts);
-        return arguments;
+        return string.Join(' ', parts);
     }
 }

@@ -15,8 +15,8 @@ public static partial class GmodLocator
         {
             // A manual path is accepted as soon as it exists; its Steam folder is the nearest
             // ancestor holding steam.exe, else the first detected Steam install.
-            var parent = FindSteamParent(manualGamePath) ?? GetSteamPaths().FirstOrDefault();
-            return new GameInstallation(manualGamePath, parent, HasX64Build(manualGamePath));
+            var steamPath = FindSteamParent(manualGamePath) ?? GetSteamPaths().FirstOrDefault();
+            return new GameInstallation(manualGamePath, steamPath, HasX64Build(manualGamePath));
         }
 
         foreach (var steamPath in GetSteamPaths())

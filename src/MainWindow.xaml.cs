@@ -78,7 +78,7 @@ public partial class MainWindow : Window
 
     private void HelpVideo_Click(object sender, RoutedEventArgs e) => GameLauncher.OpenUrl(GmodPatchToolService.HelpUrl);
 
-    private void ToolPage_Click(object sender, RoutedEventArgs e) => GameLauncher.OpenUrl(GmodPatchToolService.ForumUrl);
+    private void ToolPage_Click(object sender, RoutedEventArgs e) => GameLauncher.OpenUrl(GmodPatchToolService.ToolPageUrl);
 
     private void Collection_Click(object sender, RoutedEventArgs e) => GameLauncher.OpenCollection();
 

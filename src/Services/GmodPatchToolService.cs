@@ -32,7 +32,7 @@ public static class GmodPatchToolService
     public const string HelpUrl = "https://www.bilibili.com/video/BV1EtkgBAEuX";
 
     /// <summary>打开修复工具页面。</summary>
-    public const string ForumUrl = "https://solsticegamestudios.com/fixmedia/";
+    public const string ToolPageUrl = "https://solsticegamestudios.com/fixmedia/";
 
     /// <summary>
     /// 首次启动时把嵌入资源释放到运行时目录，并返回最终工具路径；已存在且大小一致则直接复用。
